@@ -69,9 +69,7 @@ namespace MailFormatConverter
           // "<folder>.mbox".
           if( string.IsNullOrWhiteSpace( fileNameOutput ) )
             fileNameOutput = Path.Combine( folderNameOutput, directoryInfoEmlFiles.Name + ".mbox" );
-          // OpenWrite does not truncate, so an existing longer file keeps its old tail after the
-          // new data.
-          mboxStream = File.OpenWrite( fileNameOutput );
+          mboxStream = File.Create( fileNameOutput );
           break;
 
         case FlagTypeConvert.MSG:
@@ -106,10 +104,11 @@ namespace MailFormatConverter
             break;
 
           case FlagTypeConvert.MSG:
-            string fname = GenerateFileName( i, mimeMessage ) + ".msg";
+            string fname = GenerateFileName( i, mimeMessage ) + "msg";
             fname = Path.Combine( folderNameOutput, fname );
             var mailItem = ConvertMimeMessageToMailItem( mimeMessage );
             mailItem.Save( fname );
+            mailItem.Dispose();
             break;
 
           case FlagTypeConvert.PST:

@@ -448,32 +448,32 @@ namespace MailFormatConverter
             using (MemoryStream stream = new MemoryStream())
             {
                 message.Headers.WriteTo(stream);
-                email.TransportMessageHeaders = Encoding.ASCII.GetString(stream.ToArray());
+                email.TransportMessageHeadersText = Encoding.ASCII.GetString(stream.ToArray());
             }
 
             switch (message.Priority)
             {
                 case MimeKit.MessagePriority.NonUrgent:
-                    email.Priority = MsgKit.Enums.MessagePriority.NonUrgent;
+                    email.Priority = MsgKit.Enums.MessagePriority.PRIO_NONURGENT;
                     break;
                 case MimeKit.MessagePriority.Normal:
-                    email.Priority = MsgKit.Enums.MessagePriority.Normal;
+                    email.Priority = MsgKit.Enums.MessagePriority.PRIO_NORMAL;
                     break;
                 case MimeKit.MessagePriority.Urgent:
-                    email.Priority = MsgKit.Enums.MessagePriority.Urgent;
+                    email.Priority = MsgKit.Enums.MessagePriority.PRIO_URGENT;
                     break;
             }
 
             switch (message.Importance)
             {
                 case MimeKit.MessageImportance.Low:
-                    email.Importance = MsgKit.Enums.MessageImportance.Low;
+                    email.Importance = MsgKit.Enums.MessageImportance.IMPORTANCE_LOW;
                     break;
                 case MimeKit.MessageImportance.Normal:
-                    email.Importance = MsgKit.Enums.MessageImportance.Normal;
+                    email.Importance = MsgKit.Enums.MessageImportance.IMPORTANCE_NORMAL;
                     break;
                 case MimeKit.MessageImportance.High:
-                    email.Importance = MsgKit.Enums.MessageImportance.High;
+                    email.Importance = MsgKit.Enums.MessageImportance.IMPORTANCE_HIGH;
                     break;
             }
 
@@ -488,12 +488,12 @@ namespace MailFormatConverter
                     var group = recepient as GroupAddress;
                     if (group != null)
                     {
-                        email.Recipients.AddTo(null, group.Name, AddressType.Smtp, MapiObjectType.MailUser);
+                        email.Recipients.AddTo(null, group.Name, AddressType.Smtp, MapiObjectType.MAPI_MAILUSER);
                     }
                 }
                 else
                 {
-                    email.Recipients.AddTo(address.Address, address.Name, AddressType.Smtp, MapiObjectType.MailUser);
+                    email.Recipients.AddTo(address.Address, address.Name, AddressType.Smtp, MapiObjectType.MAPI_MAILUSER);
                 }
             }
 
@@ -501,14 +501,14 @@ namespace MailFormatConverter
             foreach (var recepient in message.Cc)
             {
                 var address = (MailboxAddress)recepient;
-                email.Recipients.AddCc(address.Address, address.Name, AddressType.Smtp, MapiObjectType.MailUser);
+                email.Recipients.AddCc(address.Address, address.Name, AddressType.Smtp, MapiObjectType.MAPI_MAILUSER);
             }
 
             //reading Bcc
             foreach (var recepient in message.Bcc)
             {
                 var address = (MailboxAddress)recepient;
-                email.Recipients.AddBcc(address.Address, address.Name, AddressType.Smtp, MapiObjectType.MailUser);
+                email.Recipients.AddBcc(address.Address, address.Name, AddressType.Smtp, MapiObjectType.MAPI_MAILUSER);
             }
 
             using (MemoryStream stream = new MemoryStream())
@@ -516,7 +516,7 @@ namespace MailFormatConverter
                 message.Headers.WriteTo(stream);
                 stream.Position = 0;
                 // This writes the same header text that was assigned above.
-                email.TransportMessageHeaders = Encoding.ASCII.GetString(stream.ToArray());
+                email.TransportMessageHeadersText = Encoding.ASCII.GetString(stream.ToArray());
             }
 
             email.BodyHtml = message.HtmlBody;

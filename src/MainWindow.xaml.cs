@@ -135,6 +135,7 @@ namespace MailFormatConverter
                 if (!String.IsNullOrEmpty(selectedPath))
                 {
                     folderNameOutput = selectedPath;
+                    fileNameOutput = string.Empty;
                     Convert();
                 }
             }
