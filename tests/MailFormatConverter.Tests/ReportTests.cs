@@ -11,7 +11,7 @@ namespace MailFormatConverter.Tests
   public class ReportTests
   {
     [Fact]
-    public void SendReachesTheReportServerAndToFileKeepsTheReport()
+    public async Task SendReachesTheReportServerAndToFileKeepsTheReport()
     {
       TcpListener probe = new TcpListener( IPAddress.Loopback, 0 );
       probe.Start();
@@ -29,8 +29,8 @@ namespace MailFormatConverter.Tests
       Globals.report.Println( line );
       Globals.report.Send();
       Task<HttpListenerContext> upload = server.GetContextAsync();
-      Assert.True( upload.Wait( TimeSpan.FromSeconds( 30 ) ), "no upload reached the report server" );
-      string report = ReportServer.Program.Receive( upload.Result, received );
+      Assert.Same( upload, await Task.WhenAny( upload, Task.Delay( TimeSpan.FromSeconds( 30 ) ) ) );
+      string report = ReportServer.Program.Receive( await upload, received );
       server.Stop();
       Globals.report.ToFile( kept );
 
