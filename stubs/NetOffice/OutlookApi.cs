@@ -175,6 +175,7 @@ namespace NetOffice.OutlookApi
 
     public string Name { get; set; }
     public Folders Folders { get; }
+    internal string FolderPath { get { return parent == null ? Name : parent.FolderPath + "/" + Name; } }
 
     internal void Add( MailItem item )
     {
@@ -187,8 +188,7 @@ namespace NetOffice.OutlookApi
     /// </summary>
     internal IEnumerable<string> Listing()
     {
-      string path = parent == null ? Name : parent.Listing().First() + "/" + Name;
-      return new[] { path }
+      return new[] { FolderPath }
         .Concat( items.Select( m => "  " + string.Join( " | ", m.Subject, m.SenderEmailAddress,
           string.Join( ", ", m.Recipients.Select( r => r.Address ) ),
           string.Join( ", ", m.Attachments.Select( a => a.FileName ) ) ) ) )
