@@ -212,7 +212,7 @@ namespace MailFormatConverter
       } else {
         try {
           var inlineImages = new Dictionary<string, byte[]>();
-          foreach( MimePart part in mimeMessage.BodyParts ) {
+          foreach( MimePart part in mimeMessage.BodyParts.OfType<MimePart>() ) {
             using( MemoryStream memoryStream = new System.IO.MemoryStream() ) {
               // Only parts with a Content-Id can be referenced as cid: links from the HTML.
               if( !( part.ContentId is null ) )

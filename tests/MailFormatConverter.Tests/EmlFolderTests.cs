@@ -76,6 +76,10 @@ namespace MailFormatConverter.Tests
       BodyBuilder html = new BodyBuilder { HtmlBody = "<img src=\"cid:logo@example\"><img src=\"cid:missing\">" };
       html.LinkedResources.Add( "logo.png", image ).ContentId = "logo@example";
       Mails.Write( folder, "html.eml", "Html", html );
+      // A forwarded mail is a message/rfc822 part, not a MimePart.
+      BodyBuilder forward = new BodyBuilder { HtmlBody = "<p>See the attached mail</p>" };
+      forward.Attachments.Add( new MessagePart { Message = MimeMessage.Load( Mails.Write( Mails.NewFolder( "plan" ), "plan.eml", "Plan" ) ) } );
+      Mails.Write( folder, "forward.eml", "Forward", forward );
       MailConverter converter = new ConvertEML( folder );
       converter.FillDictionaryMails( CancellationToken.None );
       List<MailViewItem> mails = converter.GetMails( folder );
@@ -86,6 +90,7 @@ namespace MailFormatConverter.Tests
       Assert.Contains( "<p>1 &lt; 2 &amp; 3", text );
       Assert.Contains( "<img src=\"data:image/jpg;base64," + System.Convert.ToBase64String( image ) + "\">", body );
       Assert.Contains( "<img src=\"cid:missing\">", body );
+      Assert.Contains( "<p>See the attached mail</p>", converter.GetBody( mails.Single( m => m.subject == "Forward" ) ) );
     }
 
 
