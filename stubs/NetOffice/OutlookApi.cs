@@ -19,7 +19,7 @@ namespace NetOffice.OutlookApi.Enums
   public enum OlBodyFormat { olFormatHTML = 2 }
   public enum OlMailRecipientType { olOriginator = 0, olTo = 1, olCC = 2, olBCC = 3 }
   public enum OlFlagIcon { olNoFlagIcon = 0 }
-  public enum OlSaveAsType { olMSG = 3, olMSGUnicode = 9 }
+  public enum OlSaveAsType { olMSGUnicode = 9 }
 }
 
 

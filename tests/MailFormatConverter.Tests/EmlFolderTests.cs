@@ -17,7 +17,7 @@ namespace MailFormatConverter.Tests
     /// <summary>
     /// As MainWindow.Convert: the output folder and the format are copied on just before the run.
     /// </summary>
-    static List<int> Run( MailConverter converter, MailConverter.FlagTypeConvert flag, string output, CancellationToken token )
+    internal static List<int> Run( MailConverter converter, MailConverter.FlagTypeConvert flag, string output, CancellationToken token )
     {
       List<int> progress = new List<int>();
       converter.fileNameOutput = "";

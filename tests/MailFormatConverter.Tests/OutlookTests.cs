@@ -54,10 +54,7 @@ namespace MailFormatConverter.Tests
       string folder = Mails.NewFolder( "Inbox" );
       Mails.Write( folder, "a.eml", "Hello" );
       string output = Mails.NewFolder( "out" );
-      ConvertEML converter = new ConvertEML( folder );
-      converter.folderNameOutput = output;
-      converter.flagConvert = MailConverter.FlagTypeConvert.MSG;
-      converter.Convert( p => {}, CancellationToken.None );
+      EmlFolderTests.Run( new ConvertEML( folder ), MailConverter.FlagTypeConvert.MSG, output, CancellationToken.None );
       string msg = Directory.GetFiles( output ).Single();
 
       MailConverter.ConvertMsgFileToElm( msg );
