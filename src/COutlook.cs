@@ -25,8 +25,12 @@ namespace MailFormatConverter
       }
       catch( Exception e ) {
         Globals.report.Println( "Create Outlook fail. Exception: " + e.ToString() );
-        // Rethrown after logging so the caller's conversion fails instead of using a half-built
-        // object.
+        // An application already created is quit, and the exception is rethrown so the caller's
+        // conversion fails instead of using a half-built object.
+        if( app != null ) {
+          app.Quit();
+          app.Dispose();
+        }
         throw;
       }
     }

@@ -1,4 +1,6 @@
 using MimeKit;
+using MimeKit.IO;
+using MimeKit.IO.Filters;
 using NetOffice.OutlookApi;
 using NetOffice.OutlookApi.Enums;
 using System;
@@ -85,64 +87,75 @@ namespace MailFormatConverter
       }
 
       int i = 0;
-      foreach( var fileEML in emlFiles ) {
-        if( ctoken.IsCancellationRequested )
-          break;
-
-        MimeMessage mimeMessage = MimeMessage.Load( fileEML.FullName );
-
-        switch( flagConvert ) {
-          case FlagTypeConvert.MBOX:
-            // Each message is preceded by a "From " separator line, which is what divides messages
-            // in an mbox file.
-            Byte[] byteArray = Encoding.ASCII.GetBytes( "From - MailFormatConverter\r\n" );
-            mboxStream.Write( byteArray, 0, byteArray.Length );
-            FormatOptions formatOptions = new FormatOptions();
-            // Normalises line endings of each message written to the mbox.
-            formatOptions.EnsureNewLine = true;
-            mimeMessage.WriteTo( formatOptions, mboxStream );
+      // A file that fails to load ends the run, but the mbox is still closed and the store removed.
+      try {
+        foreach( var fileEML in emlFiles ) {
+          if( ctoken.IsCancellationRequested )
             break;
 
-          case FlagTypeConvert.MSG:
-            string fname = GenerateFileName( i, mimeMessage ) + "msg";
-            fname = Path.Combine( folderNameOutput, fname );
-            var mailItem = ConvertMimeMessageToMailItem( mimeMessage );
-            mailItem.Save( fname );
-            mailItem.Dispose();
-            break;
+          MimeMessage mimeMessage = MimeMessage.Load( fileEML.FullName );
 
-          case FlagTypeConvert.PST:
-            // The item is created in the default folder and then moved, so it ends up only in the
-            // new store.
-            MailItem m = outlook.app.CreateItem( OlItemType.olMailItem ) as MailItem;
-            ConvertMimeMessageToMailItemOutlook( mimeMessage, m );
-            m.Move( folderPst );
+          switch( flagConvert ) {
+            case FlagTypeConvert.MBOX:
+              // Each message is preceded by a "From " separator line, which is what divides messages
+              // in an mbox file.
+              Byte[] byteArray = Encoding.ASCII.GetBytes( "From - MailFormatConverter\r\n" );
+              mboxStream.Write( byteArray, 0, byteArray.Length );
+              FormatOptions formatOptions = new FormatOptions();
+              // Normalises line endings of each message written to the mbox.
+              formatOptions.EnsureNewLine = true;
+              // Body lines that begin with "From " are written as ">From ", so they start no new
+              // message.
+              using( FilteredStream mboxFiltered = new FilteredStream( mboxStream ) ) {
+                mboxFiltered.Add( new MboxFromFilter() );
+                mimeMessage.WriteTo( formatOptions, mboxFiltered );
+                mboxFiltered.Flush();
+              }
+              break;
+
+            case FlagTypeConvert.MSG:
+              string fname = GenerateFileName( i, mimeMessage ) + "msg";
+              fname = Path.Combine( folderNameOutput, fname );
+              var mailItem = ConvertMimeMessageToMailItem( mimeMessage );
+              mailItem.Save( fname );
+              mailItem.Dispose();
+              break;
+
+            case FlagTypeConvert.PST:
+              // The item is created in the default folder and then moved, so it ends up only in the
+              // new store.
+              MailItem m = outlook.app.CreateItem( OlItemType.olMailItem ) as MailItem;
+              ConvertMimeMessageToMailItemOutlook( mimeMessage, m );
+              m.Move( folderPst );
+              break;
+          }
+          i++;
+          // Percent done; e.g. 3 of 12 files gives 25. mailCount cannot be zero here because the
+          // loop only runs when there are files.
+          progress.Invoke( i * 100 / mailCount );
+
+          // Break in a Demo
+          if( Globals.Demo.maxMails <= i )
             break;
         }
-        i++;
-        // Percent done; e.g. 3 of 12 files gives 25. mailCount cannot be zero here because the
-        // loop only runs when there are files.
-        progress.Invoke( i * 100 / mailCount );
-
-        // Break in a Demo
-        if( Globals.Demo.maxMails <= i )
-          break;
       }
-      if( !( mboxStream is null ) )
-        mboxStream.Dispose();
+      finally {
+        if( !( mboxStream is null ) )
+          mboxStream.Dispose();
 
-      // The PST is detached from the profile so the file is left on disk but no longer listed in
-      // Outlook; a failure is only logged.
-      if( !( outlook is null ) ) {
-        try {
-          outlook.ns.RemoveStore( folderTreePst );
-        }
-        catch( Exception e ) {
-          Globals.report.Println( "Exception in Convert ConvertEML, Remove Store" );
-          Globals.report.Println( e.ToString() );
-        }
+        // The PST is detached from the profile so the file is left on disk but no longer listed in
+        // Outlook; a failure is only logged.
+        if( !( outlook is null ) ) {
+          try {
+            outlook.ns.RemoveStore( folderTreePst );
+          }
+          catch( Exception e ) {
+            Globals.report.Println( "Exception in Convert ConvertEML, Remove Store" );
+            Globals.report.Println( e.ToString() );
+          }
 
-        outlook.Dispose();
+          outlook.Dispose();
+        }
       }
     }
 
@@ -172,7 +185,16 @@ namespace MailFormatConverter
 
       List<MailViewItem> l = new List<MailViewItem>();
       foreach( FileInfo fileInfo in emlFiles ) {
-        MimeMessage mm = MimeMessage.Load( fileInfo.FullName );
+        MimeMessage mm;
+        try {
+          mm = MimeMessage.Load( fileInfo.FullName );
+        }
+        catch( Exception e ) {
+          // A file that does not parse is left out, and the other files are still listed.
+          Globals.report.Println( "Exception in FillDictionaryMails, class ConvertEML" );
+          Globals.report.Println( e.ToString() );
+          continue;
+        }
         MailViewItem mvi = new MailViewItem();
         mvi.id = fileInfo.FullName;
         mvi.subject = mm.Subject;

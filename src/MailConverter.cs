@@ -95,7 +95,7 @@ namespace MailFormatConverter
             try
             {
                 // When the header property is null, GetBytes throws. The catch then builds the
-                // date, sender and To list from the item instead.
+                // date, subject, sender and recipients from the item instead.
                 using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(headers)))
                 {
                     // This replaces the message object, so the fallback fields are filled only
@@ -107,11 +107,16 @@ namespace MailFormatConverter
             catch
             {
                 message.Date = mailItem.CreationTime;
+                if (mailItem.Subject != null)
+                    message.Subject = mailItem.Subject;
                 message.From.Add(new MailboxAddress(mailItem.SenderName == null ? "" : mailItem.SenderName,
                     mailItem.SenderEmailAddress == null ? "" : mailItem.SenderEmailAddress));
                 foreach (Recipient reception in mailItem.Recipients)
                 {
-                    message.To.Add(new MailboxAddress(reception.Name, reception.Address));
+                    // Cc and Bcc recipients keep their kind; every other recipient goes to To.
+                    var list = reception.Type == (int)OlMailRecipientType.olCC ? message.Cc
+                        : reception.Type == (int)OlMailRecipientType.olBCC ? message.Bcc : message.To;
+                    list.Add(new MailboxAddress(reception.Name, reception.Address));
                 }
             }
 
@@ -384,10 +389,10 @@ namespace MailFormatConverter
                 {
                     //extract the file extension from the mimepart media subtype, use this to build the temp filename
                     var subType = mimePart.ContentType.MediaSubtype;
-                    // GetTempFileName has already created a file, so this adds a second file named
-                    // after the media subtype. For example, a part of type image/png gets "<temp
-                    // path>.png".
-                    var fileName = Path.GetTempFileName() + "." + subType;
+                    // A random name, which creates no file, with the media subtype as its
+                    // extension. For example, a part of type image/png gets "<random>.png" in the
+                    // temp folder.
+                    var fileName = Path.GetRandomFileName() + "." + subType;
                     var tempFile = Path.Combine(Path.GetTempPath(), fileName);
 
                     //save it to temporary file
@@ -497,15 +502,15 @@ namespace MailFormatConverter
                 }
             }
 
-            //reading Cc
-            foreach (var recepient in message.Cc)
+            //reading Cc; a group gives its members
+            foreach (var recepient in message.Cc.Mailboxes)
             {
                 var address = (MailboxAddress)recepient;
                 email.Recipients.AddCc(address.Address, address.Name, AddressType.Smtp, MapiObjectType.MAPI_MAILUSER);
             }
 
-            //reading Bcc
-            foreach (var recepient in message.Bcc)
+            //reading Bcc; a group gives its members
+            foreach (var recepient in message.Bcc.Mailboxes)
             {
                 var address = (MailboxAddress)recepient;
                 email.Recipients.AddBcc(address.Address, address.Name, AddressType.Smtp, MapiObjectType.MAPI_MAILUSER);
@@ -620,15 +625,15 @@ namespace MailFormatConverter
                     {
                         using (FileStream stream = File.OpenRead(elm))
                         {
-                            // Parse errors here fall outside the try, so one unreadable file ends
-                            // the whole batch.
-                            MimeMessage message = MimeMessage.Load(stream);
-
-                            // "x.eml" becomes "x.msg" in the same folder. Files with any other
-                            // extension are skipped.
-                            string file = elm.Substring(0, elm.Length - 3) + "msg";
                             try
                             {
+                                // A file that does not parse is logged and skipped like any other
+                                // failure, so the rest of the batch is still converted.
+                                MimeMessage message = MimeMessage.Load(stream);
+
+                                // "x.eml" becomes "x.msg" in the same folder. Files with any other
+                                // extension are skipped.
+                                string file = elm.Substring(0, elm.Length - 3) + "msg";
                                 MailItem mailItem = app.app.CreateItem(OlItemType.olMailItem) as MailItem;
                                 MailConverter.ConvertMimeMessageToMailItemOutlook(message, mailItem);
                                 // The item is saved as Unicode MSG.

@@ -224,8 +224,9 @@ namespace MailFormatConverter
                     folderNameOutput = string.Empty;
                     statusFileName.Content = selectedPath;
 
-                    // The previous converter is replaced without being disposed; only the one held
-                    // at window close is disposed.
+                    // The previous converter is disposed before it is replaced.
+                    if (converter != null)
+                        converter.Dispose();
                     converter = new ConvertEML(folderNameInput);
                 }
             }

@@ -37,6 +37,7 @@ namespace MailFormatConverter
     async private void Start()
     {
       Action action = null;
+      bool failed = false;
       try {
         sp.Reset();
         sp.Start();
@@ -48,13 +49,13 @@ namespace MailFormatConverter
         await tf.StartNew( action );
       }
       catch( Exception e ) {
+        failed = true;
         Globals.report.Println( "Exception in WindowProgressConverter: " + e.ToString() );
         MessageBox.Show( "Error. Send the report to developer" );
       }
 
-      // True only when the run was not cancelled; an exception without cancel still reports
-      // success.
-      this.DialogResult = !cCancel.Token.IsCancellationRequested;
+      // True only when the run neither failed nor was cancelled.
+      this.DialogResult = !failed && !cCancel.Token.IsCancellationRequested;
       flagClose = false;
       sp.Stop();
       this.Close();

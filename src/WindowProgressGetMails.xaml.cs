@@ -30,18 +30,21 @@ namespace MailFormatConverter
     async private void Start()
     {
       Action action = null;
+      bool failed = false;
       try {
         TaskFactory tf = new TaskFactory();
         action = new Action( () => this.mailConverter.FillDictionaryMails( cCancel.Token ) );
         await tf.StartNew( action );
       }
       catch( Exception e ) {
+        failed = true;
         Globals.report.Println( "Exception in WindowProgressGetMails: " + e.ToString() );
         MessageBox.Show( "Error. Send the report to developer" );
       }
 
-      // False if cancel was requested, even though the list may already be complete.
-      this.DialogResult = !cCancel.Token.IsCancellationRequested;
+      // False if loading failed or cancel was requested, even though the list may already be
+      // complete.
+      this.DialogResult = !failed && !cCancel.Token.IsCancellationRequested;
       flagClose = false;
       this.Close();
     }

@@ -119,8 +119,12 @@ namespace NetOffice.OutlookApi
         item.PropertyAccessor.SetProperty( PropTag.PR_SENDER_NAME, msg.Sender?.DisplayName );
         item.PropertyAccessor.SetProperty( PropTag.PR_SENDER_EMAIL_ADDRESS, msg.Sender?.Email );
         item.PropertyAccessor.SetProperty( PropTag.PR_TRANSPORT_MESSAGE_HEADERS, msg.TransportMessageHeaders );
-        foreach( Storage.Recipient r in msg.Recipients )
-          item.Recipients.Add( r.Email ).AddressEntry.Name = r.DisplayName;
+        foreach( Storage.Recipient r in msg.Recipients ) {
+          Recipient recipient = item.Recipients.Add( r.Email );
+          recipient.AddressEntry.Name = r.DisplayName;
+          // MsgReader numbers To, Cc and Bcc as OlMailRecipientType does.
+          recipient.Type = (int)r.Type.GetValueOrDefault();
+        }
         foreach( Storage.Attachment a in msg.Attachments.OfType<Storage.Attachment>() ) {
           Attachment attachment = new Attachment( a.FileName, a.Data );
           if( a.IsInline )

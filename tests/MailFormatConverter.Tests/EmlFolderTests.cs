@@ -1,4 +1,5 @@
 using MimeKit;
+using MsgReader.Outlook;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -55,6 +56,8 @@ namespace MailFormatConverter.Tests
       string hello = Mails.Write( folder, "a.eml", "Hello" );
       Mails.Write( folder, "b.eml", "World" );
       File.WriteAllText( Path.Combine( folder, "notes.txt" ), "not a mail" );
+      // A file that does not parse is left out, and the others are still listed.
+      File.WriteAllText( Path.Combine( folder, "broken.eml" ), "" );
 
       List<MailViewItem> mails = Open( folder );
 
@@ -99,7 +102,8 @@ namespace MailFormatConverter.Tests
     {
       string folder = Mails.NewFolder( "Inbox" );
       Mails.Write( folder, "a.eml", "Hello" );
-      Mails.Write( folder, "b.eml", "World" );
+      // A body line that begins with "From " starts no message of its own.
+      Mails.Write( folder, "b.eml", "World", new BodyBuilder { TextBody = "Hi\nFrom here on\n" } );
       string output = Mails.NewFolder( "out" );
       string mbox = Path.Combine( output, "Inbox.mbox" );
       // An older, longer file at the same path leaves nothing behind.
@@ -110,6 +114,11 @@ namespace MailFormatConverter.Tests
       Assert.StartsWith( "From ", File.ReadAllText( mbox ) );
       Assert.DoesNotContain( "xxx", File.ReadAllText( mbox ) );
       Assert.Equal( new[] { "Hello", "World" }, ReadMbox( mbox ).Select( m => m.Subject ).OrderBy( s => s ) );
+
+      // A broken file ends the run, and the mbox is closed all the same.
+      File.WriteAllText( Path.Combine( folder, "c.eml" ), "" );
+      Assert.Throws<FormatException>( () => Run( new ConvertEML( folder ), MailConverter.FlagTypeConvert.MBOX, output, CancellationToken.None ) );
+      File.Open( mbox, FileMode.Open, FileAccess.ReadWrite, FileShare.None ).Dispose();
     }
 
 
@@ -118,13 +127,17 @@ namespace MailFormatConverter.Tests
     {
       string folder = Mails.NewFolder( "Inbox" );
       Mails.Write( folder, "a.eml", "Hello" );
+      // A group in Cc gives its members.
+      MimeMessage team = MimeMessage.Load( Mails.Write( folder, "b.eml", "Team" ) );
+      team.Cc.Add( new GroupAddress( "Team", new[] { new MailboxAddress( "Dan", "dan@example.com" ) } ) );
+      team.WriteTo( Path.Combine( folder, "b.eml" ) );
       string output = Mails.NewFolder( "out" );
 
       Run( new ConvertEML( folder ), MailConverter.FlagTypeConvert.MSG, output, CancellationToken.None );
 
-      string file = Assert.Single( Directory.GetFiles( output ) );
-      Assert.Equal( "20200601_Hello_0.msg", Path.GetFileName( file ) );
-      Mails.CheckMsg( file );
+      Mails.CheckMsg( Assert.Single( Directory.GetFiles( output, "20200601_Hello_?.msg" ) ) );
+      using( Storage.Message msg = new Storage.Message( Assert.Single( Directory.GetFiles( output, "20200601_Team_?.msg" ) ) ) )
+        Assert.Equal( "dan@example.com", msg.Recipients.Last().Email );
     }
 
 

@@ -1,4 +1,5 @@
 using MimeKit;
+using System;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -45,6 +46,23 @@ namespace MailFormatConverter.Tests
       MailConverter.ConvertEmlFileToMsg( eml );
 
       Mails.CheckMsg( Path.ChangeExtension( eml, "msg" ) );
+
+      // In a batch a broken file is skipped, and an inline image leaves no temp file behind.
+      string broken = Path.Combine( Path.GetDirectoryName( eml ), "broken.eml" );
+      File.WriteAllText( broken, "" );
+      BodyBuilder html = new BodyBuilder { HtmlBody = "<img src=\"cid:logo@example\">" };
+      html.LinkedResources.Add( "logo.png", new byte[] { 1, 2, 3 } ).ContentId = "logo@example";
+      string logo = Mails.Write( Path.GetDirectoryName( eml ), "logo.eml", "Logo", html );
+      string temp = Environment.GetEnvironmentVariable( "TMPDIR" );
+      Environment.SetEnvironmentVariable( "TMPDIR", Mails.NewFolder( "temp" ) );
+      try {
+        MailConverter.ConvertEmlFilesToMsg( new[] { broken, logo } );
+        Assert.Empty( Directory.GetFiles( Path.GetTempPath() ) );
+      }
+      finally {
+        Environment.SetEnvironmentVariable( "TMPDIR", temp );
+      }
+      Assert.True( File.Exists( Path.ChangeExtension( logo, "msg" ) ) );
     }
 
 
@@ -70,6 +88,15 @@ namespace MailFormatConverter.Tests
       MemoryStream data = new MemoryStream();
       attachment.Content.DecodeTo( data );
       Assert.Equal( "attached to Hello", Encoding.ASCII.GetString( data.ToArray() ) );
+
+      // A draft saved by Outlook has no transport headers: subject and Cc come from the item.
+      string draft = Mails.Write( Mails.NewFolder( "drafts" ), "draft.eml", "Draft" );
+      MailConverter.ConvertEmlFileToMsg( draft );
+      File.Delete( draft );
+      MailConverter.ConvertMsgFileToElm( Path.ChangeExtension( draft, "msg" ) );
+      eml = MimeMessage.Load( draft );
+      Assert.Equal( "Draft", eml.Subject );
+      Assert.Equal( new[] { "carol@example.com" }, eml.Cc.Mailboxes.Select( m => m.Address ) );
     }
   }
 }
