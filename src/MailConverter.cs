@@ -503,16 +503,14 @@ namespace MailFormatConverter
             }
 
             //reading Cc; a group gives its members
-            foreach (var recepient in message.Cc.Mailboxes)
+            foreach (var address in message.Cc.Mailboxes)
             {
-                var address = (MailboxAddress)recepient;
                 email.Recipients.AddCc(address.Address, address.Name, AddressType.Smtp, MapiObjectType.MAPI_MAILUSER);
             }
 
             //reading Bcc; a group gives its members
-            foreach (var recepient in message.Bcc.Mailboxes)
+            foreach (var address in message.Bcc.Mailboxes)
             {
-                var address = (MailboxAddress)recepient;
                 email.Recipients.AddBcc(address.Address, address.Name, AddressType.Smtp, MapiObjectType.MAPI_MAILUSER);
             }
 

@@ -41,18 +41,19 @@ namespace MailFormatConverter.Tests
     [Fact]
     public void EmlFileBecomesMsgThroughOutlook()
     {
-      string eml = Mails.Write( Mails.NewFolder( "in" ), "hello.eml", "Hello" );
+      string folder = Mails.NewFolder( "in" );
+      string eml = Mails.Write( folder, "hello.eml", "Hello" );
 
       MailConverter.ConvertEmlFileToMsg( eml );
 
       Mails.CheckMsg( Path.ChangeExtension( eml, "msg" ) );
 
       // In a batch a broken file is skipped, and an inline image leaves no temp file behind.
-      string broken = Path.Combine( Path.GetDirectoryName( eml ), "broken.eml" );
+      string broken = Path.Combine( folder, "broken.eml" );
       File.WriteAllText( broken, "" );
       BodyBuilder html = new BodyBuilder { HtmlBody = "<img src=\"cid:logo@example\">" };
       html.LinkedResources.Add( "logo.png", new byte[] { 1, 2, 3 } ).ContentId = "logo@example";
-      string logo = Mails.Write( Path.GetDirectoryName( eml ), "logo.eml", "Logo", html );
+      string logo = Mails.Write( folder, "logo.eml", "Logo", html );
       string temp = Environment.GetEnvironmentVariable( "TMPDIR" );
       Environment.SetEnvironmentVariable( "TMPDIR", Mails.NewFolder( "temp" ) );
       try {
