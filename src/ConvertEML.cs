@@ -63,7 +63,7 @@ namespace MailFormatConverter
           // The root of the new store takes the source folder's name, and messages go into a
           // "Converted" subfolder under it.
           folderTreePst.Name = directoryInfoEmlFiles.Name;
-          folderPst = (MAPIFolder)folderTreePst.Folders.Add( "Converted" );
+          folderPst = folderTreePst.Folders.Add( "Converted" );
           break;
 
         case FlagTypeConvert.MBOX:
@@ -235,7 +235,7 @@ namespace MailFormatConverter
         try {
           var inlineImages = new Dictionary<string, byte[]>();
           foreach( MimePart part in mimeMessage.BodyParts.OfType<MimePart>() ) {
-            using( MemoryStream memoryStream = new System.IO.MemoryStream() ) {
+            using( MemoryStream memoryStream = new MemoryStream() ) {
               // Only parts with a Content-Id can be referenced as cid: links from the HTML.
               if( !( part.ContentId is null ) )
               {
@@ -245,7 +245,6 @@ namespace MailFormatConverter
             }
           }
 
-          string body2 = mimeMessage.HtmlBody;
           // Matches attribute values like ="cid:xyz"; group 2 is the Content-Id, groups 1 and 3
           // keep the quote marks.
           string pattern = "(=\")cid:(.*?)(\")";
@@ -253,14 +252,13 @@ namespace MailFormatConverter
           {
             if( inlineImages.TryGetValue( match.Groups[2].Value, out byte[] data ) ) {
               // Every inline image is labelled image/jpg whatever its real type.
-              string v = match.Groups[1] + "data:image/jpg;base64," + System.Convert.ToBase64String( data ) + match.Groups[3];
-              return v;
+              return match.Groups[1] + "data:image/jpg;base64," + System.Convert.ToBase64String( data ) + match.Groups[3];
             }
             // Unknown cid references are left unchanged.
             return match.Value;
           };
 
-          body = Regex.Replace( body2, pattern, evaluator, RegexOptions.IgnoreCase | RegexOptions.Singleline );
+          body = Regex.Replace( mimeMessage.HtmlBody, pattern, evaluator, RegexOptions.IgnoreCase | RegexOptions.Singleline );
         }
         catch( Exception e ) {
           Globals.report.Println( "Exception in GetBody, class ConvertMBOX" );

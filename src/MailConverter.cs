@@ -101,7 +101,7 @@ namespace MailFormatConverter
                     // This replaces the message object, so the fallback fields are filled only
                     // when loading fails. Either way, the body is replaced below from the item's
                     // own bodies.
-                    message = (MimeMessage.Load(options, stream));
+                    message = MimeMessage.Load(options, stream);
                 }
             }
             catch
@@ -305,7 +305,6 @@ namespace MailFormatConverter
                     recipient.AddressEntry.Name = emailaddress.Name;
                 recipient.Type = (int)OlMailRecipientType.olOriginator;
                 recipient.Resolve();
-                var testAddress = recipient.AddressEntry;
 
                 mailItem.PropertyAccessor.SetProperty(@"http://schemas.microsoft.com/mapi/proptag/0x0C1F001F",
                     emailaddress.Address);
@@ -420,13 +419,11 @@ namespace MailFormatConverter
         /// <summary>
         /// Преобразование письма EML в формат MsgKit.Email 
         /// </summary>
-        /// <param name="mimeMessage"></param>
+        /// <param name="message"></param>
         /// <returns></returns>
 
-        public static Email ConvertMimeMessageToMailItem(MimeMessage mimeMessage)
+        public static Email ConvertMimeMessageToMailItem(MimeMessage message)
         {
-            MimeMessage message = mimeMessage;
-
             //reading sender
             Sender sender = new Sender(string.Empty, string.Empty, AddressType.Smtp);
             if (message.From.Count > 0)

@@ -27,8 +27,6 @@ public class WebClientComperss : WebClient
     byte[] data = null;
     MemoryStream ms = new MemoryStream();
 
-    string result = null;
-
     data = Encoding.UTF8.GetBytes( txt );
     // The deflate stream must be closed before ms.ToArray, otherwise the compressed data is not
     // fully flushed.
@@ -49,9 +47,7 @@ public class WebClientComperss : WebClient
     data = Encoding.ASCII.GetBytes( "\r\n\r\n--" + boundary + "--\r\n" );
     ms2.Write( data, 0, data.Length );
 
-    result = Encoding.UTF8.GetString( this.UploadData( adress, "POST", ms2.ToArray() ) );
-
-    return result;
+    return Encoding.UTF8.GetString( this.UploadData( adress, "POST", ms2.ToArray() ) );
   }
 
 

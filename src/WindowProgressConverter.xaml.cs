@@ -36,7 +36,6 @@ namespace MailFormatConverter
     // Start convert
     async private void Start()
     {
-      Action action = null;
       bool failed = false;
       try {
         sp.Reset();
@@ -44,9 +43,8 @@ namespace MailFormatConverter
         progressBar.Value = 0;
 
         TaskFactory tf = new TaskFactory();
-        action = new Action( () => this.mailConverter.Convert( ChangeProgressBar, cCancel.Token ) );
         // Conversion runs off the UI thread; progress comes back through the dispatcher.
-        await tf.StartNew( action );
+        await tf.StartNew( () => this.mailConverter.Convert( ChangeProgressBar, cCancel.Token ) );
       }
       catch( Exception e ) {
         failed = true;

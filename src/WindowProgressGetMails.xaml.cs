@@ -29,12 +29,10 @@ namespace MailFormatConverter
     ///Start FillMails
     async private void Start()
     {
-      Action action = null;
       bool failed = false;
       try {
         TaskFactory tf = new TaskFactory();
-        action = new Action( () => this.mailConverter.FillDictionaryMails( cCancel.Token ) );
-        await tf.StartNew( action );
+        await tf.StartNew( () => this.mailConverter.FillDictionaryMails( cCancel.Token ) );
       }
       catch( Exception e ) {
         failed = true;
