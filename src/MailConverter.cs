@@ -133,7 +133,7 @@ namespace MailFormatConverter
                         // skipped.
                         if (attachment.Type == OlAttachmentType.olByValue)
                         {
-                            byte[] array = null;
+                            byte[] data = null;
                             // On Outlook versions whose version string starts with "12", the bytes
                             // are read back from a temporary file instead of through the property
                             // accessor.
@@ -143,12 +143,12 @@ namespace MailFormatConverter
                                 // of a path.
                                 string tempPath = Path.Combine(System.IO.Path.GetTempPath(), ToFileName(attachment.FileName));
                                 attachment.SaveAsFile(tempPath);
-                                array = System.IO.File.ReadAllBytes(tempPath);
+                                data = System.IO.File.ReadAllBytes(tempPath);
                                 System.IO.File.Delete(tempPath);
                             }
                             else
                             {
-                                array = attachment.PropertyAccessor.GetProperty(PR_ATTACH_DATA_BIN) as byte[];
+                                data = attachment.PropertyAccessor.GetProperty(PR_ATTACH_DATA_BIN) as byte[];
                             }
 
                             MimeEntity mimeEntity = null;
@@ -161,13 +161,13 @@ namespace MailFormatConverter
                                 string contentId = attachment.PropertyAccessor.GetProperty(PR_ATTACH_CONTENT_ID) as string;
                                 if (!string.IsNullOrEmpty(contentId))
                                 {
-                                    mimeEntity = bodyBuilder.LinkedResources.Add(attachment.FileName, array);
+                                    mimeEntity = bodyBuilder.LinkedResources.Add(attachment.FileName, data);
                                     mimeEntity.ContentId = contentId;
                                 }
                             }
                             else
                             {
-                                mimeEntity = bodyBuilder.Attachments.Add(attachment.FileName, array);
+                                mimeEntity = bodyBuilder.Attachments.Add(attachment.FileName, data);
                             }
 
 
@@ -335,11 +335,11 @@ namespace MailFormatConverter
                     senderid); // PR_SENDER_ENTRYID
 
                 var MSGFLAG_UNSENT = 0x8;
-                int proeprties = (int)(mailItem.PropertyAccessor.GetProperty(@"http://schemas.microsoft.com/mapi/proptag/0x0E070003"));
+                int messageFlags = (int)(mailItem.PropertyAccessor.GetProperty(@"http://schemas.microsoft.com/mapi/proptag/0x0E070003"));
                 // Clears only the unsent bit and keeps the other flags. For example, 0x9 becomes
                 // 0x1.
-                proeprties &= ~MSGFLAG_UNSENT;
-                mailItem.PropertyAccessor.SetProperty(@"http://schemas.microsoft.com/mapi/proptag/0x0E070003", proeprties); // PR_MESSAGE_FLAGS
+                messageFlags &= ~MSGFLAG_UNSENT;
+                mailItem.PropertyAccessor.SetProperty(@"http://schemas.microsoft.com/mapi/proptag/0x0E070003", messageFlags); // PR_MESSAGE_FLAGS
             }
             catch (Exception ex)
             {

@@ -291,8 +291,8 @@ namespace MailFormatConverter
 
             // The three bytes are the UTF-8 byte order mark, so the browser control decodes the
             // stream as UTF-8 instead of guessing a legacy code page.
-            byte[] arr2 = new byte[] { 0xEF, 0xBB, 0xBF };
-            memStream.Write(arr2, 0, 3);
+            byte[] byteOrderMark = new byte[] { 0xEF, 0xBB, 0xBF };
+            memStream.Write(byteOrderMark, 0, byteOrderMark.Length);
 
             byte[] arr = Encoding.UTF8.GetBytes(body);
             memStream.Write(arr, 0, arr.Length);
