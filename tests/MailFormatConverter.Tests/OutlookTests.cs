@@ -10,7 +10,7 @@ using Xunit;
 namespace MailFormatConverter.Tests
 {
   /// <summary>
-  /// The jobs that go through Outlook, here the stand-in in stubs/NetOffice.
+  /// The conversions that go through Outlook, here the stand-in in stubs/NetOffice.
   /// </summary>
   public class OutlookTests
   {
